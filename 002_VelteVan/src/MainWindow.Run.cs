@@ -47,7 +47,7 @@ public partial class MainWindow
             Directory.CreateDirectory(Paths.Runtime);
             var valuesFile = Path.Combine(Paths.Runtime, "values_" + node.Id + ".json");
             File.WriteAllText(valuesFile, values.ForDoor(node), new UTF8Encoding(false));
-            _runner.Start(node.Id, node.Direct ? "" : SourcePath, node.Direct ? "" : TargetPath, valuesFile,
+            _runner.Start("run", node.Id, node.Direct ? "" : SourcePath, node.Direct ? "" : TargetPath, valuesFile,
                 _threads.ToString(CultureInfo.InvariantCulture));
         }
         catch (Exception error)
