@@ -1,0 +1,57 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(VelteVan.Tests.TestApp))]
+// The tests share the program folder's settings, runtime and input.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelteVan.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Lets the window work (the door answers in other processes) until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition, int seconds = 60)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.Now > end) throw new TimeoutException("the condition did not come true");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(40);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Settings as on a first start, in the given language.</summary>
+    public static void Fresh(string lang = "ru")
+    {
+        System.IO.Directory.CreateDirectory(Core.Paths.Runtime);
+        foreach (var file in new[] { Core.Settings.FilePath, System.IO.Path.Combine(Core.Paths.Runtime, "parallel_settings.json"), Core.PathHistory.FilePath })
+            System.IO.File.Delete(file);
+        System.IO.File.WriteAllText(Core.Settings.FilePath, "{\"Lang\": \"" + lang + "\"}");
+    }
+
+    /// <summary>The window as the program builds it, opened, with the door's description in.</summary>
+    public static async Task<MainWindow> Started()
+    {
+        var window = new MainWindow();
+        window.Show();
+        await Until(() => window.SectionRow.Children.Count > 0);
+        return window;
+    }
+
+    public static T Named<T>(this Control root, string name) where T : Control
+        => root.GetLogicalDescendants().OfType<T>().First(control => control.Name == name);
+
+    public static void Press(this Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+}
