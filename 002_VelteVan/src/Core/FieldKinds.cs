@@ -172,7 +172,10 @@ public static class FieldKinds
     private static (Control, Action) Line(Field field, Values values)
     {
         var box = new TextBox { MinWidth = 200 };
-        box.TextChanged += (_, _) => values.Set(field, box.Text ?? "");
+        box.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TextBox.TextProperty) values.Set(field, box.Text ?? "");
+        };
         return (box, () =>
         {
             var text = values.Get(field);

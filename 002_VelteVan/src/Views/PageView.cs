@@ -16,16 +16,16 @@ namespace VelteVan.Views;
 /// </summary>
 public sealed class PageView : ScrollViewer
 {
-    private readonly Values _values;
     private readonly Dictionary<string, List<Action>> _shows = new();
     private readonly List<(Node Node, Control View)> _nodes = new();
 
     public Page Page { get; }
+    public Values Values { get; }
 
     public PageView(Page page, Values values)
     {
         Page = page;
-        _values = values;
+        Values = values;
         HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled;
         var cards = new StackPanel { Spacing = 10, Margin = new Thickness(10) };
         foreach (var (host, boxes) in page.Cards())
@@ -73,7 +73,7 @@ public sealed class PageView : ScrollViewer
 
     private void ShowNodes()
     {
-        foreach (var (node, view) in _nodes) view.IsVisible = Matches(node, _values);
+        foreach (var (node, view) in _nodes) view.IsVisible = Matches(node, Values);
     }
 
     private Border Card(Node node)
@@ -85,7 +85,7 @@ public sealed class PageView : ScrollViewer
             body.Children.Add(new TextBlock { Text = node.BlockName, Classes = { "note" } }.Ink(TextBlock.ForegroundProperty, "LogWarn"));
         foreach (var field in node.Fields)
         {
-            var (view, show) = FieldKinds.Make(field, _values);
+            var (view, show) = FieldKinds.Make(field, Values);
             if (!_shows.TryGetValue(field.Id, out var shows)) _shows[field.Id] = shows = new();
             shows.Add(show);
             body.Children.Add(view);
