@@ -145,6 +145,7 @@ function Output($op, $values, $file, $target) {
 function Start-Tool([string]$tool, [string[]]$arguments) {
     $info = [Diagnostics.ProcessStartInfo]::new($tool)
     foreach ($item in $arguments) { $info.ArgumentList.Add($item) }
+    $info.RedirectStandardOutput = $true
     $info.RedirectStandardError = $true
     $info.UseShellExecute = $false
     [Diagnostics.Process]::Start($info)
@@ -215,7 +216,7 @@ function Run($op, $source, $target, $valuesFile, $threads) {
         }
         foreach ($job in $jobs) {
             $p = $job.process
-            $said = if ($op -eq 'audit') { $p.StandardOutput.ReadToEnd() } else { '' }
+            $said = $p.StandardOutput.ReadToEnd()
             $errors = $p.StandardError.ReadToEnd()
             $p.WaitForExit()
             $name = [IO.Path]::GetFileName($job.file)

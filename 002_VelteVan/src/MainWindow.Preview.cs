@@ -134,7 +134,7 @@ public partial class MainWindow
         try
         {
             Directory.CreateDirectory(folder);
-            File.WriteAllText(valuesFile, _store.Of(page).ForDoor(node), new UTF8Encoding(false));
+            File.WriteAllText(valuesFile, ForDoor(_store.Of(page), node), new UTF8Encoding(false));
             var said = await Runner.Ask("preview", node.Id, file, valuesFile, beforeFile, afterFile);
             // An answer to an older request is dropped: a newer one is on its way.
             if (asked != _previewAsked) return;

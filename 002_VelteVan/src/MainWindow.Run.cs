@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using VelteVan.Core;
@@ -46,7 +47,7 @@ public partial class MainWindow
         {
             Directory.CreateDirectory(Paths.Runtime);
             var valuesFile = Path.Combine(Paths.Runtime, "values_" + node.Id + ".json");
-            File.WriteAllText(valuesFile, values.ForDoor(node), new UTF8Encoding(false));
+            File.WriteAllText(valuesFile, ForDoor(values, node), new UTF8Encoding(false));
             _runner.Start("run", node.Id, node.Direct ? "" : SourcePath, node.Direct ? "" : TargetPath, valuesFile,
                 _threads.ToString(CultureInfo.InvariantCulture));
         }
@@ -74,6 +75,16 @@ public partial class MainWindow
         ShowClock();
         _clock.Start();
         SetStatus(Lang.F("Идёт: {0}", node.Name));
+    }
+
+    /// <summary>The node's values with those of the boxes beside it, which ride with their host.</summary>
+    private static string ForDoor(Values values, Node node)
+    {
+        var document = new JsonObject();
+        foreach (var part in node.Page?.Operations.Where(box => box == node || box.Beside == node.Id) ?? [node])
+            foreach (var (key, value) in JsonNode.Parse(values.ForDoor(part))!.AsObject().ToList())
+                document[key] = value?.DeepClone();
+        return document.ToJsonString();
     }
 
     private void Refuse(string why)

@@ -41,6 +41,22 @@ public static class TestApp
         System.IO.File.WriteAllText(Core.Settings.FilePath, "{\"Lang\": \"" + lang + "\"}");
     }
 
+    /// <summary>A fresh input folder of pictures made with ImageMagick, and no output.</summary>
+    public static string Images(int count, int width = 40)
+    {
+        var input = System.IO.Path.Combine(Core.Paths.Root, "input");
+        foreach (var folder in new[] { input, System.IO.Path.Combine(Core.Paths.Root, "output") })
+            if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true);
+        System.IO.Directory.CreateDirectory(input);
+        for (var i = 0; i < count; i++)
+            System.Diagnostics.Process.Start("convert-im6.q16", ["-size", $"{width + i}x{width * 3 / 4}", "gradient:red-blue", System.IO.Path.Combine(input, $"pic{i:00}.png")])!.WaitForExit();
+        return input;
+    }
+
+    /// <summary>The terminal's text as shown.</summary>
+    public static string Log(MainWindow window) => string.Join("\n", window.LogPages.Children.OfType<Controls.LogPage>()
+        .Select(page => string.Concat(page.Inlines!.Select(inline => inline is Avalonia.Controls.Documents.Run run ? run.Text : "\n"))));
+
     /// <summary>The window as the program builds it, opened, with the door's description in.</summary>
     public static async Task<MainWindow> Started()
     {
