@@ -82,8 +82,9 @@ public partial class MainWindow : Window
     private void FontRow(IEnumerable<string> families, string chosen, Action<string> setFamily,
         double size, double min, double max, Action<double> setSize)
     {
-        // An empty family, as left by the reset, is shown as JetBrains Mono being selected.
-        if (chosen.Length == 0) chosen = "JetBrains Mono";
+        // An empty family, as left by the reset, is the row's default: its first font (Inter for
+        // the window, JetBrains Mono for the terminal).
+        if (chosen.Length == 0) chosen = families.FirstOrDefault() ?? "";
         var row = Chips();
 
         foreach (var family in families)

@@ -68,6 +68,24 @@ public class RunTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task ClosingDuringARunAsksThenStopsAndCloses()
+    {
+        TestApp.Fresh();
+        TestApp.Images(30, 1600);
+        var window = await TestApp.Started();
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.Named<Button>("run_convert").Press();
+        await TestApp.Until(() => window.ProgressBar.Value > 0);
+        window.Close();
+        await TestApp.Until(() => window.OwnedWindows.Count > 0);
+        Assert.False(closed);
+        ((Window)window.OwnedWindows[0]).Named<Button>("ask_yes").Press();
+        await TestApp.Until(() => closed);
+        Assert.Contains("===== STOPPED:", TestApp.Log(window));
+    }
+
     [Fact]
     public void DoorEventsAndAnsiColoursAreReadByTheirRules()
     {

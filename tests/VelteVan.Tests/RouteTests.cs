@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Media.Imaging;
+using VelteVan.Core;
+using Xunit;
+
+namespace VelteVan.Tests;
+
+public class RouteTests
+{
+    private static void Enter(TextBox box, string text)
+    {
+        box.Text = text;
+        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+    }
+
+    [AvaloniaFact]
+    public async Task TypedPathsAreShownRelativeKeptOrRefusedUntilMended()
+    {
+        TestApp.Fresh();
+        var input = TestApp.Images(1);
+        var window = await TestApp.Started();
+        Enter(window.SourceBox, "/nowhere/at/all");
+        Assert.Equal("Источник не найден: /nowhere/at/all", window.StatusText.Text);
+        Assert.Equal("/nowhere/at/all", window.SourceBox.Text);
+        window.Named<Button>("run_convert").Press();
+        Assert.Equal("Источник не найден: /nowhere/at/all", window.StatusText.Text);
+        Assert.False(window.StopButton.IsVisible);
+
+        Enter(window.SourceBox, input);
+        Assert.Equal("input", window.SourceBox.Text);
+        Enter(window.TargetBox, "input");
+        Assert.StartsWith("Назначение совпадает с источником", window.StatusText.Text);
+        Enter(window.TargetBox, Path.GetTempPath());
+        Assert.Equal("input", Settings.Load().SourceFolder);
+        Assert.Equal(Path.GetFullPath(Path.GetTempPath()), Settings.Load().TargetFolder);
+        window.Close();
+
+        var again = await TestApp.Started();
+        Assert.Equal("input", again.SourceBox.Text);
+        again.ResetRouteButton.Press();
+        Assert.Equal(("", ""), (again.SourceBox.Text, again.TargetBox.Text));
+        Assert.Equal("input", again.SourceBox.PlaceholderText);
+        again.Close();
+    }
+
+    [Fact]
+    public void TheHistoryKeepsPinsFirstAndOutlivesTheWindow()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "veltevan_history_" + Guid.NewGuid().ToString("N") + ".json");
+        var history = PathHistory.Load(file);
+        foreach (var path in new[] { "a", "b", "c", "a" }) history.Add("source", path);
+        history.TogglePin("source", "c");
+        history.Add("target", "t");
+        history.Remove("source", "b");
+        Assert.Equal(["c", "a"], history.List("source").Select(entry => entry.Path));
+        for (var i = 0; i < PathHistory.Most + 3; i++) history.Add("source", "n" + i);
+        Assert.Equal(PathHistory.Most + 1, history.List("source").Count);
+        Assert.Equal("c", history.List("source")[0].Path);
+        history.Reset();
+
+        var loaded = PathHistory.Load(file);
+        Assert.Equal(["c"], loaded.List("source").Select(entry => entry.Path));
+        Assert.True(loaded.IsPinned("source", "c"));
+        Assert.Empty(loaded.List("target"));
+    }
+
+    [Fact]
+    public void ToSourceAndClearSendContentsToTheTrashAndKeepTheFolders()
+    {
+        var work = Directory.CreateTempSubdirectory("veltevan_route").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(work, "data"));
+        var (source, target) = (Path.Combine(work, "source"), Path.Combine(work, "target"));
+        Directory.CreateDirectory(Path.Combine(source, "old"));
+        Directory.CreateDirectory(Path.Combine(target, "sub"));
+        File.WriteAllText(Path.Combine(source, "a.png"), "old");
+        File.WriteAllText(Path.Combine(target, "a.png"), "new");
+        File.WriteAllText(Path.Combine(target, "sub", "b.png"), "new");
+
+        MainWindow.MoveToSource(source, target);
+        Assert.Equal("new", File.ReadAllText(Path.Combine(source, "a.png")));
+        Assert.True(File.Exists(Path.Combine(source, "sub", "b.png")));
+        Assert.False(Directory.Exists(Path.Combine(source, "old")));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(target));
+        var trash = Path.Combine(work, "data", "Trash");
+        Assert.Equal("old", File.ReadAllText(Path.Combine(trash, "files", "a.png")));
+        Assert.Contains("Path=" + source + "/a.png", File.ReadAllText(Path.Combine(trash, "info", "a.png.trashinfo")));
+
+        Trash.Empty(source);
+        Assert.True(Directory.Exists(source));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(source));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(trash, "files", "a.png.2")));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+    }
+
+    [AvaloniaFact]
+    public async Task ThePreviewFollowsAFieldChangeWithBothPictures()
+    {
+        TestApp.Fresh();
+        TestApp.Images(2);
+        var window = await TestApp.Started();
+        var picture = window.PreviewCard.GetLogicalDescendants().OfType<Image>().Single();
+        string Facts() => string.Join("|", window.PreviewCard.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text));
+        await TestApp.Until(() => picture.Source is Bitmap && Facts().Contains("pic00.png: 40x30"));
+        Assert.Contains("1 / 2", Facts());
+        window.Named<ComboBox>("field_format").SelectedIndex = 1;
+        await TestApp.Until(() => Facts().Contains("pic00.jpg: 40x30"));
+        var after = picture.Source;
+        window.Named<ToggleButton>("preview_before").Press();
+        Assert.NotSame(after, picture.Source);
+        Assert.IsType<Bitmap>(picture.Source);
+
+        window.Named<ToggleButton>("page_resize").Press();
+        Assert.False(window.PreviewCard.IsVisible);
+        window.Close();
+    }
+}
