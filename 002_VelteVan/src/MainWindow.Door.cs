@@ -71,7 +71,7 @@ public partial class MainWindow
         var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Spacing = 6 };
         foreach (var section in sections)
         {
-            var toggle = new ToggleButton { Content = section.Name, Classes = { "switch" }, Tag = section.Id, Name = "section_" + section.Id };
+            var toggle = new ToggleButton { Content = section.Name, Classes = { "switch" }, Tag = section.Id, Name = "section_" + section.Id, HorizontalContentAlignment = HorizontalAlignment.Center };
             if (section.Line.Length > 0) ToolTip.SetTip(toggle, section.Line);
             toggle.Click += (_, _) => ShowSection(section);
             row.Children.Add(toggle);
