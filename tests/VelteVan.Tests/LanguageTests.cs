@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using VelteVan.Core;
 using Xunit;
 
@@ -42,8 +41,7 @@ public class LanguageTests
         Directory.CreateDirectory(blocker);
         try
         {
-            window.ThreadsBox.Text = "5";
-            window.ThreadsBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            TestApp.Type(window.ThreadsBox, "5");
             Assert.StartsWith("The thread count was not written: ", window.StatusText.Text);
         }
         finally

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using VelteVan.Core;
@@ -15,30 +14,24 @@ namespace VelteVan.Tests;
 
 public class RouteTests
 {
-    private static void Enter(TextBox box, string text)
-    {
-        box.Text = text;
-        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
-    }
-
     [AvaloniaFact]
     public async Task TypedPathsAreShownRelativeKeptOrRefusedUntilMended()
     {
         TestApp.Fresh();
         var input = TestApp.Images(1);
         var window = await TestApp.Started();
-        Enter(window.SourceBox, "/nowhere/at/all");
+        TestApp.Type(window.SourceBox, "/nowhere/at/all");
         Assert.Equal("Источник не найден: /nowhere/at/all", window.StatusText.Text);
         Assert.Equal("/nowhere/at/all", window.SourceBox.Text);
         window.Named<Button>("run_convert").Press();
         Assert.Equal("Источник не найден: /nowhere/at/all", window.StatusText.Text);
         Assert.False(window.StopButton.IsVisible);
 
-        Enter(window.SourceBox, input);
+        TestApp.Type(window.SourceBox, input);
         Assert.Equal("input", window.SourceBox.Text);
-        Enter(window.TargetBox, "input");
+        TestApp.Type(window.TargetBox, "input");
         Assert.StartsWith("Назначение совпадает с источником", window.StatusText.Text);
-        Enter(window.TargetBox, Path.GetTempPath());
+        TestApp.Type(window.TargetBox, Path.GetTempPath());
         Assert.Equal("input", Settings.Load().SourceFolder);
         Assert.Equal(Path.GetFullPath(Path.GetTempPath()), Settings.Load().TargetFolder);
         window.Close();

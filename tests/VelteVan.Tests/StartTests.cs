@@ -121,12 +121,6 @@ public class StartTests
         window.Close();
     }
 
-    private static void Type(TextBox box, string text, Key key = Key.Enter)
-    {
-        box.Text = text;
-        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
-    }
-
     [AvaloniaFact]
     public async Task TheThreadsBoxWritesClampsAndKeepsTheStoredCount()
     {
@@ -134,16 +128,16 @@ public class StartTests
         var window = await TestApp.Started();
         var file = Path.Combine(Paths.Runtime, "parallel_settings.json");
         string Written() => string.Join(" ", File.ReadAllText(file).Split((char[])[' ', '\n', '\r'], System.StringSplitOptions.RemoveEmptyEntries));
-        Type(window.ThreadsBox, "5");
+        TestApp.Type(window.ThreadsBox, "5");
         Assert.Equal("{ \"parallel_enabled\": true, \"worker_count\": 5 }", Written());
-        Type(window.ThreadsBox, "1");
+        TestApp.Type(window.ThreadsBox, "1");
         Assert.Equal("{ \"parallel_enabled\": false, \"worker_count\": 5 }", Written());
-        Type(window.ThreadsBox, "abc");
+        TestApp.Type(window.ThreadsBox, "abc");
         Assert.Equal("1", window.ThreadsBox.Text);
-        Type(window.ThreadsBox, "30");
+        TestApp.Type(window.ThreadsBox, "30");
         Assert.Equal("24", window.ThreadsBox.Text);
         Assert.Contains("\"worker_count\": 24", Written());
-        Type(window.ThreadsBox, "24", Key.Down);
+        TestApp.Type(window.ThreadsBox, "24", Key.Down);
         Assert.Equal("23", window.ThreadsBox.Text);
         window.ThreadsUp.Press();
         window.ThreadsUp.Press();

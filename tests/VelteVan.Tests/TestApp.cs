@@ -69,5 +69,12 @@ public static class TestApp
     public static T Named<T>(this Control root, string name) where T : Control
         => root.GetLogicalDescendants().OfType<T>().First(control => control.Name == name);
 
+    /// <summary>Text typed into a box, then a key.</summary>
+    public static void Type(TextBox box, string text, Avalonia.Input.Key key = Avalonia.Input.Key.Enter)
+    {
+        box.Text = text;
+        box.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
+    }
+
     public static void Press(this Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 }
