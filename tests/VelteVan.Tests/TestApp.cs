@@ -73,7 +73,7 @@ public static class TestApp
     public static void Type(TextBox box, string text, Avalonia.Input.Key key = Avalonia.Input.Key.Enter)
     {
         box.Text = text;
-        box.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
+        box.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = key });
     }
 
     public static void Press(this Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
