@@ -87,7 +87,7 @@ public partial class MainWindow
         PageRow.Children.Clear();
         ActionBar.IsVisible = PreviewCard.IsVisible = false;
         PageHost.Children.Clear();
-        CardsNote.Text = _told is null ? "Дверь не ответила: разделов нет." : "Дверь не описала ни одного раздела.";
+        CardsNote.Text = Lang.T(_told is null ? "Дверь не ответила: разделов нет." : "Дверь не описала ни одного раздела.");
         CardsNote.IsVisible = true;
     }
 

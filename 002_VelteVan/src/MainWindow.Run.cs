@@ -65,7 +65,7 @@ public partial class MainWindow
         RunNameText.Text = node.Name;
         OutcomeText.Text = "…";
         foreach (var fact in new[] { RunNameText, FactClockText, OutcomeText }) fact.Classes.Set("idle", false);
-        ((Control)RunNameText.Parent!.Parent!.Parent!).IsVisible = true;
+        FactsRow.IsVisible = true;
         ProgressBar.Value = 0;
         ProgressBar.IsIndeterminate = true;
         ProgressBar.IsVisible = true;
