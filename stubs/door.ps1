@@ -200,7 +200,7 @@ function Run($op, $source, $target, $valuesFile, $threads) {
     if ($op -notin 'convert', 'resize', 'audit') { Say "[ERROR] unknown operation: $op"; Say '===== FAILED: unknown operation'; return 2 }
     if (-not $convert) { Say '[ERROR] ImageMagick is missing'; Say '===== FAILED: ImageMagick is missing'; Event @{ event = 'finish'; status = 'failed'; summary = 'ImageMagick is missing' }; return 1 }
     $formats = if ($op -eq 'resize') { '.png', '.jpg', '.jpeg' } else { $images }
-    $files = Sources $source $formats
+    $files = @(Sources $source $formats)
     Say ("Source    : $source ($($files.Count) files)")
     Say "Threads   : $threads"
     $done = 0; $failed = 0; $rows = @()

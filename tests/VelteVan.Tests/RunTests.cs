@@ -69,6 +69,30 @@ public class RunTests
     }
 
     [AvaloniaFact]
+    public async Task ASecondStopAFewSecondsLaterEndsTheRunAtOnce()
+    {
+        TestApp.Fresh();
+        var input = TestApp.Images(0);
+        System.Diagnostics.Process.Start("convert-im6.q16", ["-size", "4000x4000", "plasma:fractal", Path.Combine(input, "big.png")])!.WaitForExit();
+        var window = await TestApp.Started();
+        window.Named<ToggleButton>("page_resize").Press();
+        window.Named<NumericUpDown>("field_percent").Value = 150;
+        window.Named<DockPanel>("field_sharpen").Children.OfType<Slider>().Single().Value = 2;
+        window.Named<Button>("run_resize").Press();
+        await TestApp.Until(() => window.ActivityRow.IsVisible);
+        window.StopButton.Press();
+        window.StopButton.Press();
+        var later = System.DateTime.Now.AddSeconds(3.5);
+        await TestApp.Until(() => System.DateTime.Now > later);
+        Assert.True(window.StopButton.IsVisible);
+        window.StopButton.Press();
+        await TestApp.Until(() => !window.StopButton.IsVisible, 20);
+        Assert.Contains("[GUI] Process killed", TestApp.Log(window));
+        Assert.Equal("ОСТАНОВЛЕНО", window.OutcomeText.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ClosingDuringARunAsksThenStopsAndCloses()
     {
         TestApp.Fresh();
