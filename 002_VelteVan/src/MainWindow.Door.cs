@@ -53,13 +53,9 @@ public partial class MainWindow
         FolderTools.Children.Clear();
         foreach (var node in _told?.Layout.Folders ?? [])
         {
-            var button = new Button
-            {
-                Classes = { "tool" }, Margin = new Thickness(4, 0, 0, 0), Name = "folder_" + node.Id,
-                Content = new Avalonia.Controls.Shapes.Path { Classes = { "icon" }, Tag = node.Icon.Length > 0 ? node.Icon : "folder" },
-            };
-            ToolTip.SetTip(button, node.Tip.Length > 0 ? node.Tip : node.Name);
-            button.Click += (_, _) => RunNode(node);
+            var button = Tool(node.Icon.Length > 0 ? node.Icon : "folder", node.Tip.Length > 0 ? node.Tip : node.Name, () => RunNode(node));
+            button.Margin = new Thickness(4, 0, 0, 0);
+            button.Name = "folder_" + node.Id;
             FolderTools.Children.Add(button);
         }
     }

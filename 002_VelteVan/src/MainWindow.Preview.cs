@@ -61,14 +61,6 @@ public partial class MainWindow
         };
     }
 
-    private static Button Tool(string icon, string tip, Action click)
-    {
-        var button = new Button { Classes = { "tool" }, Content = new Avalonia.Controls.Shapes.Path { Classes = { "icon" }, Tag = icon } };
-        ToolTip.SetTip(button, tip);
-        button.Click += (_, _) => click();
-        return button;
-    }
-
     /// <summary>The source's files that the page takes: one file, or a folder's files of its formats.</summary>
     private List<string> PreviewFiles()
     {

@@ -157,12 +157,9 @@ public partial class MainWindow
         {
             var take = new Button { Content = entry.Path, Classes = { "crumb" }, HorizontalAlignment = HorizontalAlignment.Stretch };
             take.Click += (_, _) => { flyout.Hide(); TakePath(source, entry.Path); };
-            var pin = new Button { Classes = { "tool" }, Content = new Avalonia.Controls.Shapes.Path { Classes = { "icon" }, Tag = "pin", Opacity = entry.Pinned ? 1 : 0.35 } };
-            ToolTip.SetTip(pin, entry.Pinned ? "Снять закрепление." : "Закрепить.");
-            pin.Click += (_, _) => { Pin(source, entry.Path); flyout.Hide(); ShowHistory(anchor, source); };
-            var remove = new Button { Classes = { "tool" }, Content = new Avalonia.Controls.Shapes.Path { Classes = { "icon" }, Tag = "x" } };
-            ToolTip.SetTip(remove, "Убрать из списка.");
-            remove.Click += (_, _) => { _history?.Remove(kind, entry.Path); flyout.Hide(); ShowHistory(anchor, source); };
+            var pin = Tool("pin", entry.Pinned ? "Снять закрепление." : "Закрепить.", () => { Pin(source, entry.Path); flyout.Hide(); ShowHistory(anchor, source); });
+            ((Control)pin.Content!).Opacity = entry.Pinned ? 1 : 0.35;
+            var remove = Tool("x", "Убрать из списка.", () => { _history?.Remove(kind, entry.Path); flyout.Hide(); ShowHistory(anchor, source); });
             var row = new DockPanel();
             DockPanel.SetDock(remove, Dock.Right);
             DockPanel.SetDock(pin, Dock.Right);
