@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Input.Platform;
@@ -19,7 +20,9 @@ public partial class MainWindow
     {
         foreach (var line in lines)
         {
-            if (_logAll.Length < LogAllLimit) _logAll.Append(ansi ? Ansi.Strip(line) : line).Append('\n');
+            // The pieces are the line without its codes: the whole log keeps that text.
+            List<(string Text, Hue Hue)> pieces = ansi ? _ansi.Split(line) : [(line, new Hue(LogTones.Of(line)))];
+            if (_logAll.Length < LogAllLimit) _logAll.AppendJoin("", pieces.Select(piece => piece.Text)).Append('\n');
             if (_pageLines.Count == 0 || _pageLines[^1] >= PageLines)
             {
                 LogPages.Children.Add(new LogPage { TextWrapping = TextWrapping.Wrap });
@@ -29,7 +32,6 @@ public partial class MainWindow
             var page = (LogPage)LogPages.Children[^1];
             page.Inlines ??= new InlineCollection();
             if (_pageLines[^1] > 0) page.Inlines.Add(new LineBreak());
-            var pieces = ansi ? _ansi.Split(line) : [(line, new Hue(LogTones.Of(line)))];
             foreach (var (text, hue) in pieces)
             {
                 var run = new Run(text) { Foreground = Brush(hue) };
