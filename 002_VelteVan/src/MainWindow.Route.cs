@@ -67,6 +67,13 @@ public partial class MainWindow
             _clearMenu.Items.Add(item);
         }
         ClearFoldersButton.Flyout = _clearMenu;
+        // A folder or file dropped anywhere on the window becomes the source, as if typed.
+        DragDrop.SetAllowDrop(this, true);
+        AddHandler(DragDrop.DropEvent, (_, e) =>
+        {
+            if (e.DataTransfer.TryGetFiles()?.Select(item => item.TryGetLocalPath()).FirstOrDefault(path => path is not null) is { } path)
+                TakePath(true, path);
+        });
         ShowRoute();
     }
 

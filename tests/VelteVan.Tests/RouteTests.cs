@@ -2,11 +2,16 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
 using VelteVan.Core;
 using Xunit;
 
@@ -91,6 +96,34 @@ public class RouteTests
         Assert.Empty(Directory.EnumerateFileSystemEntries(source));
         Assert.Equal("new", File.ReadAllText(Path.Combine(trash, "files", "a.png.2")));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+    }
+
+    [AvaloniaFact]
+    public async Task AFolderDroppedOnTheWindowBecomesTheSourceAndTextDoesNot()
+    {
+        TestApp.Fresh();
+        TestApp.Images(1);
+        var folder = Directory.CreateTempSubdirectory("veltevan_drop").FullName;
+        File.Copy(Path.Combine(Paths.Root, "input", "pic00.png"), Path.Combine(folder, "a.png"));
+        File.Copy(Path.Combine(Paths.Root, "input", "pic00.png"), Path.Combine(folder, "b.png"));
+        var window = await TestApp.Started();
+        string Facts() => string.Join("|", window.PreviewCard.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text));
+        await TestApp.Until(() => Facts().Contains("1 / 1"));
+        void Drop(DataTransferItem item)
+        {
+            var data = new DataTransfer();
+            data.Add(item);
+            foreach (var type in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+                window.DragDrop(new Point(300, 300), type, data, DragDropEffects.Copy, RawInputModifiers.None);
+        }
+
+        Drop(DataTransferItem.CreateText(Path.GetTempPath()));
+        Assert.Equal("", window.SourceBox.Text);
+        Drop(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFolderFromPathAsync(folder))!));
+        Assert.Equal(folder, window.SourceBox.Text);
+        Assert.Equal("Источник: " + folder, window.StatusText.Text);
+        await TestApp.Until(() => Facts().Contains("1 / 2") && Facts().Contains("a.png"));
+        window.Close();
     }
 
     [AvaloniaFact]

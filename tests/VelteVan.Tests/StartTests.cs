@@ -11,6 +11,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using VelteVan.Core;
 using Xunit;
 
@@ -118,6 +119,24 @@ public class StartTests
         window.SheetClose.Press();
         Assert.False(window.SheetHost.IsVisible);
         Assert.True(window.Zones.IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnErrorOnTheUiThreadIsWrittenToldAndTheWindowGoesOn()
+    {
+        TestApp.Fresh();
+        var file = Path.Combine(Paths.ProgramLogs, "window_errors.log");
+        if (File.Exists(file)) File.Delete(file);
+        var window = await TestApp.Started();
+        Dispatcher.UIThread.Post(() => throw new System.InvalidOperationException("сломано нарочно"));
+        await TestApp.Until(() => File.Exists(file));
+        Assert.Contains("System.InvalidOperationException: сломано нарочно", File.ReadAllText(file));
+        Assert.Contains("[GUI ERROR] сломано нарочно", TestApp.Log(window));
+        Assert.Equal("Ошибка окна записана в logs.", window.StatusText.Text);
+
+        window.SheetAbout.Press();
+        Assert.True(window.SheetHost.IsVisible);
         window.Close();
     }
 
