@@ -98,6 +98,10 @@ public class RouteTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
     }
 
+    /// <summary>The preview card's texts: the count, the file name and the facts.</summary>
+    private static string Facts(MainWindow window)
+        => string.Join("|", window.PreviewCard.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text));
+
     [AvaloniaFact]
     public async Task AFolderDroppedOnTheWindowBecomesTheSourceAndTextDoesNot()
     {
@@ -107,8 +111,7 @@ public class RouteTests
         File.Copy(Path.Combine(Paths.Root, "input", "pic00.png"), Path.Combine(folder, "a.png"));
         File.Copy(Path.Combine(Paths.Root, "input", "pic00.png"), Path.Combine(folder, "b.png"));
         var window = await TestApp.Started();
-        string Facts() => string.Join("|", window.PreviewCard.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text));
-        await TestApp.Until(() => Facts().Contains("1 / 1"));
+        await TestApp.Until(() => Facts(window).Contains("1 / 1"));
         void Drop(DataTransferItem item)
         {
             var data = new DataTransfer();
@@ -122,7 +125,7 @@ public class RouteTests
         Drop(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFolderFromPathAsync(folder))!));
         Assert.Equal(folder, window.SourceBox.Text);
         Assert.Equal("Источник: " + folder, window.StatusText.Text);
-        await TestApp.Until(() => Facts().Contains("1 / 2") && Facts().Contains("a.png"));
+        await TestApp.Until(() => Facts(window).Contains("1 / 2") && Facts(window).Contains("a.png"));
         window.Close();
     }
 
@@ -133,11 +136,10 @@ public class RouteTests
         TestApp.Images(2);
         var window = await TestApp.Started();
         var picture = window.PreviewCard.GetLogicalDescendants().OfType<Image>().Single();
-        string Facts() => string.Join("|", window.PreviewCard.GetLogicalDescendants().OfType<TextBlock>().Select(text => text.Text));
-        await TestApp.Until(() => picture.Source is Bitmap && Facts().Contains("pic00.png: 40x30"));
-        Assert.Contains("1 / 2", Facts());
+        await TestApp.Until(() => picture.Source is Bitmap && Facts(window).Contains("pic00.png: 40x30"));
+        Assert.Contains("1 / 2", Facts(window));
         window.Named<ComboBox>("field_format").SelectedIndex = 1;
-        await TestApp.Until(() => Facts().Contains("pic00.jpg: 40x30"));
+        await TestApp.Until(() => Facts(window).Contains("pic00.jpg: 40x30"));
         var after = picture.Source;
         window.Named<ToggleButton>("preview_before").Press();
         Assert.NotSame(after, picture.Source);
