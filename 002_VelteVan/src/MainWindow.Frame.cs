@@ -108,8 +108,11 @@ public partial class MainWindow
         CentreWords();
     }
 
-    private static Bitmap Brand(string file) =>
-        new(AssetLoader.Open(new Uri($"avares://VelteVan/Assets/brand/{file}")));
+    private static Bitmap Brand(string file)
+    {
+        using var stream = AssetLoader.Open(new Uri($"avares://VelteVan/Assets/brand/{file}"));
+        return new Bitmap(stream);
+    }
 
     private static Image Sharp(Image image)
     {
